@@ -215,6 +215,7 @@ namespace planet_laika_text_merge
 
         static void Main(string[] args)
         {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             if (File.Exists("error_merge.txt")) File.Delete("error_merge.txt");
             var ewriter = new System.IO.StreamWriter("error_merge.txt", false, System.Text.Encoding.GetEncoding("SJIS"));
 
