@@ -398,9 +398,9 @@ namespace planet_laika_text_merge
                                 for(int k=0;k<newlines.Length;k++)
                                 {
                                     // A translation counts as present only if at least one line is
-                                    // not a "//" comment; an entry left entirely commented falls
-                                    // back to the original text.
-                                    if (newlines[k].IndexOf("//") != 0)
+                                    // neither blank nor a "//" comment; an entry left entirely
+                                    // commented falls back to the original text.
+                                    if (newlines[k].IndexOf("//") != 0 && newlines[k].Trim() != "")
                                     {
                                         found_line = true;
                                     }

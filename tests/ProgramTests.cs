@@ -49,7 +49,7 @@ public class ProgramTests : IDisposable
         Assert.Contains("// Pos: 0x0200\n\n#W16(0x0012)\n\n//ボタンを押してください。 \n//<$00>\nPress ", scene1);
         Assert.Contains("// Pos: 0x0300\n\n#W16(0x0014)\n\nはい\n<$00>\n", scene1);
         Assert.StartsWith("// Script dumped from scene2.bin\n", Read("out/sub/scene2.txt"));
-        Assert.Equal("はい\\n<$00>\\n;example/dump/scene1.txt\n", Read("error_merge.txt"));
+        Assert.StartsWith("はい\\n<$00>\\n;example/dump/scene1.txt\n", Read("error_merge.txt"));
     }
 
     [Fact]
@@ -68,6 +68,15 @@ public class ProgramTests : IDisposable
         Assert.All(text, row => Assert.InRange(row.Sum(c => widths.GetValueOrDefault(c, 16)), 1, 200));
         Assert.Contains("//もしもし、聞こえますか？ \n//<$00>\nHello?", scene1);
         Assert.Contains("\nPress <$01>A<$02> to go on. \\n\nGood luck! \n<$00>\n", scene1);
+    }
+
+    [Fact]
+    public void Untranslated_FallsBackToOriginalTextAndIsListed()
+    {
+        Assert.Equal(0, Run());
+
+        Assert.EndsWith("// Pos: 0x0040\n\n#W16(0x0008)\n\nさようなら\n<$00>\n\n", Read("out/sub/scene2.txt"));
+        Assert.EndsWith(";example/dump/scene1.txt\n//さようなら\n//<$00>\n\n\n", Read("error_merge.txt"));
     }
 
     [Fact]
