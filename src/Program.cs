@@ -143,17 +143,23 @@ namespace planet_laika_text_merge
                         part += new_line[l++];
 
                     var cur_w = GetWidth(part, widths);
-                    if (cur_w > max_len)
+                    if (part_width + cur_w > max_len)
                     {
                         // Scans backward from the second-to-last char for a space where the prefix
-                        // still fits. If none is found before index 0, the whole overflowing part
-                        // is emitted as one line unbroken.
+                        // still fits. If none is found before index 0, the row breaks before the
+                        // part when an earlier line carried width into it; else the whole
+                        // overflowing part is emitted as one line unbroken.
                         for (int k = part.Length - 2; ; k--)
                         {
-                            if (k == 0)
+                            if (k <= 0)
                             {
-                                new_block += part + "\\n\n";
-                                part = "";
+                                if (part_width > 0)
+                                    new_block += "\\n\n";
+                                else
+                                {
+                                    new_block += part + "\\n\n";
+                                    part = "";
+                                }
                                 part_width = 0;
                                 break;
                             }

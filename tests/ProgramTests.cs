@@ -68,6 +68,11 @@ public class ProgramTests : IDisposable
         Assert.All(text, row => Assert.InRange(row.Sum(c => widths.GetValueOrDefault(c, 16)), 1, 200));
         Assert.Contains("//もしもし、聞こえますか？ \n//<$00>\nHello?", scene1);
         Assert.Contains("\nPress <$01>A<$02> to go on. \\n\nGood luck! \n<$00>\n", scene1);
+
+        // A row continued on the next file line counts the width carried over from the line before.
+        WriteTranslation("continued.txt", Read("example/new.txt").Replace("to go on.\\nGood luck!", "to go on and on and\non and on."));
+        Assert.Equal(0, Run("continued.txt"));
+        Assert.Contains("\nPress <$01>A<$02> to go on and on and\n \\n\non and on. \n<$00>\n", Read("out/scene1.txt"));
     }
 
     [Fact]
