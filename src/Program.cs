@@ -347,11 +347,10 @@ namespace planet_laika_text_merge
 
                 var info = new FileInfo(file);
 
-                // The output path mirrors out_dir under out_dir2 by string replacement, so out_dir
-                // must appear in the path exactly as given.
-                if (File.Exists(file.Replace(out_dir, out_dir2))) File.Delete(file.Replace(out_dir, out_dir2));
-                if (!Directory.Exists(info.Directory.FullName.Replace(out_dir, out_dir2))) Directory.CreateDirectory(info.Directory.FullName.Replace(out_dir, out_dir2));
-                var writer = new System.IO.StreamWriter(file.Replace(out_dir, out_dir2), false, System.Text.Encoding.GetEncoding("SJIS"));
+                // The output path mirrors the file's path relative to out_dir under out_dir2.
+                if (File.Exists(Path.Combine(out_dir2, Path.GetRelativePath(out_dir, file)))) File.Delete(Path.Combine(out_dir2, Path.GetRelativePath(out_dir, file)));
+                if (!Directory.Exists(Path.Combine(out_dir2, Path.GetRelativePath(out_dir, info.Directory.FullName)))) Directory.CreateDirectory(Path.Combine(out_dir2, Path.GetRelativePath(out_dir, info.Directory.FullName)));
+                var writer = new System.IO.StreamWriter(Path.Combine(out_dir2, Path.GetRelativePath(out_dir, file)), false, System.Text.Encoding.GetEncoding("SJIS"));
 
                 for (int i = 0; i < file_lines.Length; i++)
                 {

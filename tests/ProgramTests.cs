@@ -24,10 +24,10 @@ public class ProgramTests : IDisposable
     public void Dispose() => Directory.Delete(dir, true);
 
     // Runs the program as the README does, from the temp folder, on the example save for the translation.
-    int Run(string newScript = "example/new.txt")
+    int Run(string newScript = "example/new.txt", string dump = "example/dump")
     {
         var start = new ProcessStartInfo("dotnet") { WorkingDirectory = dir, RedirectStandardError = true };
-        foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "TextMerge.dll"), "example/orig.txt", newScript, "example/dump", "out", "200", "example/font.asm" })
+        foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "TextMerge.dll"), "example/orig.txt", newScript, dump, "out", "200", "example/font.asm" })
             start.ArgumentList.Add(arg);
         using var process = Process.Start(start);
         process.StandardError.ReadToEnd();
@@ -50,6 +50,11 @@ public class ProgramTests : IDisposable
         Assert.Contains("// Pos: 0x0300\n\n#W16(0x0014)\n\nはい\n<$00>\n", scene1);
         Assert.StartsWith("// Script dumped from scene2.bin\n", Read("out/sub/scene2.txt"));
         Assert.StartsWith("はい\\n<$00>\\n;example/dump/scene1.txt\n", Read("error_merge.txt"));
+
+        // A dump folder given with a trailing separator is still mirrored under the output folder.
+        Directory.Delete(Path.Combine(dir, "out"), true);
+        Assert.Equal(0, Run(dump: "example/dump/"));
+        Assert.StartsWith("// Script dumped from scene2.bin\n", Read("out/sub/scene2.txt"));
     }
 
     [Fact]
