@@ -345,12 +345,11 @@ namespace planet_laika_text_merge
             {
                 var file_lines = File.ReadAllLines(file, System.Text.Encoding.GetEncoding("SJIS"));
 
-                var info = new FileInfo(file);
-
                 // The output path mirrors the file's path relative to out_dir under out_dir2.
-                if (File.Exists(Path.Combine(out_dir2, Path.GetRelativePath(out_dir, file)))) File.Delete(Path.Combine(out_dir2, Path.GetRelativePath(out_dir, file)));
-                if (!Directory.Exists(Path.Combine(out_dir2, Path.GetRelativePath(out_dir, info.Directory.FullName)))) Directory.CreateDirectory(Path.Combine(out_dir2, Path.GetRelativePath(out_dir, info.Directory.FullName)));
-                var writer = new System.IO.StreamWriter(Path.Combine(out_dir2, Path.GetRelativePath(out_dir, file)), false, System.Text.Encoding.GetEncoding("SJIS"));
+                var out_file = Path.Combine(out_dir2, Path.GetRelativePath(out_dir, file));
+                if (File.Exists(out_file)) File.Delete(out_file);
+                if (!Directory.Exists(Path.GetDirectoryName(out_file))) Directory.CreateDirectory(Path.GetDirectoryName(out_file));
+                var writer = new System.IO.StreamWriter(out_file, false, System.Text.Encoding.GetEncoding("SJIS"));
 
                 for (int i = 0; i < file_lines.Length; i++)
                 {
