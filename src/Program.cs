@@ -227,10 +227,10 @@ namespace planet_laika_text_merge
 
             var origEntries = new List<ScriptEntry>();
 
-            var orig_dir = args[0];
-            var out_dir = args[2];
-            var new_dir = args[1];
-            var out_dir2 = args[3];
+            var orig_path = args[0];
+            var dump_dir = args[2];
+            var new_path = args[1];
+            var out_dir = args[3];
             var max_len = int.Parse(args[4]);
             var assembly_path = args[5];
 
@@ -266,10 +266,10 @@ namespace planet_laika_text_merge
                 }
             }
 
-            var lines = File.ReadAllLines(orig_dir, Encoding.GetEncoding("SJIS"));
+            var lines = File.ReadAllLines(orig_path, Encoding.GetEncoding("SJIS"));
             origEntries = GetEntries(lines);
 
-            var new_lines = File.ReadAllLines(new_dir, Encoding.GetEncoding("SJIS"));
+            var new_lines = File.ReadAllLines(new_path, Encoding.GetEncoding("SJIS"));
             var newEntries = GetEntries(new_lines);
 
             var files = origEntries.Select(x => x.file).Distinct();
@@ -341,12 +341,12 @@ namespace planet_laika_text_merge
 
             var ignoredLines = new List<string>();
 
-            foreach (var file in Directory.GetFiles(out_dir, "*.txt", SearchOption.AllDirectories))
+            foreach (var file in Directory.GetFiles(dump_dir, "*.txt", SearchOption.AllDirectories))
             {
                 var file_lines = File.ReadAllLines(file, System.Text.Encoding.GetEncoding("SJIS"));
 
-                // The output path mirrors the file's path relative to out_dir under out_dir2.
-                var out_file = Path.Combine(out_dir2, Path.GetRelativePath(out_dir, file));
+                // The output path mirrors the file's path relative to dump_dir under out_dir.
+                var out_file = Path.Combine(out_dir, Path.GetRelativePath(dump_dir, file));
                 if (File.Exists(out_file)) File.Delete(out_file);
                 if (!Directory.Exists(Path.GetDirectoryName(out_file))) Directory.CreateDirectory(Path.GetDirectoryName(out_file));
                 var writer = new System.IO.StreamWriter(out_file, false, System.Text.Encoding.GetEncoding("SJIS"));
