@@ -225,8 +225,6 @@ namespace planet_laika_text_merge
             if (File.Exists("error_merge.txt")) File.Delete("error_merge.txt");
             var ewriter = new System.IO.StreamWriter("error_merge.txt", false, System.Text.Encoding.GetEncoding("SJIS"));
 
-            var origEntries = new List<ScriptEntry>();
-
             var orig_path = args[0];
             var dump_dir = args[2];
             var new_path = args[1];
@@ -267,7 +265,7 @@ namespace planet_laika_text_merge
             }
 
             var lines = File.ReadAllLines(orig_path, Encoding.GetEncoding("SJIS"));
-            origEntries = GetEntries(lines);
+            var origEntries = GetEntries(lines);
 
             var new_lines = File.ReadAllLines(new_path, Encoding.GetEncoding("SJIS"));
             var newEntries = GetEntries(new_lines);
@@ -283,23 +281,21 @@ namespace planet_laika_text_merge
 
                     // Stops at the first file/offset whose entry count differs between original
                     // and translation, since index pairing would otherwise misalign.
-                    if (origEntriesAtLoc.Count != newEntriesAtLoc.Count())
+                    if (origEntriesAtLoc.Count != newEntriesAtLoc.Count)
                     {
                         ewriter.WriteLine("Incorrect account between " + file + " - " + loc);
                         ewriter.Close();
                         return;
                     }
 
-                    var entriesToLinkHere = origEntries.Where(x => x.file == file && x.offset == loc).ToList();
-                    for (int i = 0; i < entriesToLinkHere.Count; i++)
+                    for (int i = 0; i < origEntriesAtLoc.Count; i++)
                     {
-                        entriesToLinkHere[i].verified = true;
+                        origEntriesAtLoc[i].verified = true;
                     }
 
-                    var entriesToLinkHere2 = newEntries.Where(x => x.file == file && x.offset == loc).ToList();
-                    for (int i = 0; i < entriesToLinkHere2.Count; i++)
+                    for (int i = 0; i < newEntriesAtLoc.Count; i++)
                     {
-                        entriesToLinkHere2[i].verified = true;
+                        newEntriesAtLoc[i].verified = true;
                     }
                 }
             }
@@ -419,9 +415,8 @@ namespace planet_laika_text_merge
 
                                     if (!ignoredLines.Any(s => s == origEntries[j].line))
                                     {
-                                        var bytes = origEntries[j].line;
                                         bool failure = false;
-                                        foreach (var c in bytes)
+                                        foreach (var c in origEntries[j].line)
                                         {
                                             // Any char at or above 0x81 marks the line as
                                             // non-ASCII, so only untranslated lines with such
