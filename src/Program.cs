@@ -186,8 +186,8 @@ namespace planet_laika_text_merge
             //Next, divide lines across blocks.
             var final_block = "";
             int lineCnt = 0;
-            var lines2 = new_block.Split('\n');
-            foreach (var line in lines2)
+            var wrapped_lines = new_block.Split('\n');
+            foreach (var line in wrapped_lines)
             {
                 if (line.IndexOf("//") == 0)
                 {
@@ -245,7 +245,7 @@ namespace planet_laika_text_merge
                         if (asm_lines[j].Contains(".db"))
                         {
                             var split = asm_lines[j].Split(' ');
-                            var alt_width = int.Parse(split[1].Replace("0x", ""), NumberStyles.HexNumber);
+                            var letter_width = int.Parse(split[1].Replace("0x", ""), NumberStyles.HexNumber);
                             // Expects ".db 0xNN ;c" style lines: the second token is the hex
                             // width, and the third minus its first char is the letter. An empty
                             // letter means the split consumed a space, so it maps to " ".
@@ -256,7 +256,7 @@ namespace planet_laika_text_merge
                                 letter = " ";
                             }
 
-                            widths[letter] = alt_width;
+                            widths[letter] = letter_width;
                         }
                     }
 
